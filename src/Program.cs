@@ -144,7 +144,7 @@ namespace Montecarlo
             //C# Parallel For planned benchmark
             Console.WriteLine("\nTesting pure C# Parallel.For #1 montecarlo:");
             ResultsdotNet r5 = new ResultsdotNet { Iterations = iterations };
-            // One TorusMontecarloTpl instance is reused for the Parallel.For, chunked and
+            // One TorusMontecarloTpl instance is reused for the two Parallel.For, chunked and
             // Interlocked runs.
             TorusMontecarloTpl t5 = new TorusMontecarloTpl();
             sw.Start();
@@ -156,6 +156,21 @@ namespace Montecarlo
             Console.WriteLine(string.Format("Y={0}, dY={1}", r5.Y, r5.dY));
             Console.WriteLine(string.Format("Z={0}, dZ={1}", r5.Z, r5.dZ));
             Console.WriteLine(string.Format("Performed={0}", r5.Iterations));
+            //reset the stopwatch
+            sw.Reset();
+
+            //C# Parallel For with thread local state benchmark
+            Console.WriteLine("\nTesting pure C# Parallel.For #2 montecarlo:");
+            ResultsdotNet r9 = new ResultsdotNet { Iterations = iterations };
+            sw.Start();
+            t5.CalculateParallelFor2(r9);
+            sw.Stop();
+            Console.WriteLine(string.Format("Time taken for {0} iterations = {1} ms", iterations, sw.ElapsedMilliseconds));
+            Console.WriteLine(string.Format("W={0}, dW={1}", r9.W, r9.dW));
+            Console.WriteLine(string.Format("X={0}, dX={1}", r9.X, r9.dX));
+            Console.WriteLine(string.Format("Y={0}, dY={1}", r9.Y, r9.dY));
+            Console.WriteLine(string.Format("Z={0}, dZ={1}", r9.Z, r9.dZ));
+            Console.WriteLine(string.Format("Performed={0}", r9.Iterations));
             //reset the stopwatch
             sw.Reset();
 

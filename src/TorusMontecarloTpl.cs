@@ -56,7 +56,7 @@ namespace Montecarlo
                     swx += x;
                     swy += y;
                     swz += z;
-                    varw = 1;
+                    varw++;
                     varx += x * x;
                     vary += y * y;
                     varz += z * z;
@@ -73,7 +73,7 @@ namespace Montecarlo
             results.Z = ((scale * swz) / iterations);
 
             // This is the standard error of the mean, sqrt((E[f^2] - E[f]^2) / N), scaled by the
-            // box volume. A negative value under the root gives NaN.
+            // box volume.
             results.dW = scale * Math.Sqrt(((varw / iterations) - ((sw / iterations) * (sw / iterations))) / iterations);
             results.dX = scale * Math.Sqrt(((varx / iterations) - ((swx / iterations) * (swx / iterations))) / iterations);
             results.dY = scale * Math.Sqrt(((vary / iterations) - ((swy / iterations) * (swy / iterations))) / iterations);
@@ -170,10 +170,10 @@ namespace Montecarlo
             results.Y = (sw * aggResults.Y) / iterations;
             results.Z = (sw * aggResults.Z) / iterations;
 
-            results.dW = sw * Math.Sqrt((aggResults.dW / iterations) - ((aggResults.W / iterations) * (aggResults.W / iterations)) / iterations);
-            results.dX = sw * Math.Sqrt((aggResults.dX / iterations) - ((aggResults.X / iterations) * (aggResults.X / iterations)) / iterations);
-            results.dY = sw * Math.Sqrt((aggResults.dY / iterations) - ((aggResults.Y / iterations) * (aggResults.Y / iterations)) / iterations);
-            results.dZ = sw * Math.Sqrt((aggResults.dZ / iterations) - ((aggResults.Z / iterations) * (aggResults.Z / iterations)) / iterations);
+            results.dW = sw * Math.Sqrt(((aggResults.dW / iterations) - ((aggResults.W / iterations) * (aggResults.W / iterations))) / iterations);
+            results.dX = sw * Math.Sqrt(((aggResults.dX / iterations) - ((aggResults.X / iterations) * (aggResults.X / iterations))) / iterations);
+            results.dY = sw * Math.Sqrt(((aggResults.dY / iterations) - ((aggResults.Y / iterations) * (aggResults.Y / iterations))) / iterations);
+            results.dZ = sw * Math.Sqrt(((aggResults.dZ / iterations) - ((aggResults.Z / iterations) * (aggResults.Z / iterations))) / iterations);
         }
 
         private ResultsdotNet SumIntermediate(double[,] intermediate)
@@ -241,7 +241,7 @@ namespace Montecarlo
                         swx += x;
                         swy += y;
                         swz += z;
-                        varw = 1;
+                        varw++;
                         varx += x * x;
                         vary += y * y;
                         varz += z * z;
@@ -296,12 +296,13 @@ namespace Montecarlo
 
                         // There is no Interlocked.Add overload for double, so the position and
                         // squared sums go through the compare-exchange loop in Add.
-                        swx = Add(ref swx, x);
-                        swy = Add(ref swy, y);
-                        swz = Add(ref swz, z);
-                        varx = Add(ref varx, x * x);
-                        vary = Add(ref vary, y * y);
-                        varz = Add(ref varz, z * z);
+                        Add(ref varw, 1);
+                        Add(ref swx, x);
+                        Add(ref swy, y);
+                        Add(ref swz, z);
+                        Add(ref varx, x * x);
+                        Add(ref vary, y * y);
+                        Add(ref varz, z * z);
                     }
 
                     Interlocked.Increment(ref count);
@@ -313,8 +314,7 @@ namespace Montecarlo
             results.Y = ((scale * swy) / iterations);
             results.Z = ((scale * swz) / iterations);
 
-            // sw is a long and iterations is a long, so sw / iterations is integer division.
-            results.dW = scale * Math.Sqrt(((varw / iterations) - ((sw / iterations) * (sw / iterations))) / iterations);
+            results.dW = scale * Math.Sqrt(((varw / iterations) - (((double)sw / iterations) * ((double)sw / iterations))) / iterations);
             results.dX = scale * Math.Sqrt(((varx / iterations) - ((swx / iterations) * (swx / iterations))) / iterations);
             results.dY = scale * Math.Sqrt(((vary / iterations) - ((swy / iterations) * (swy / iterations))) / iterations);
             results.dZ = scale * Math.Sqrt(((varz / iterations) - ((swz / iterations) * (swz / iterations))) / iterations);

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using ComponentCLR;
 using Xunit;
 
@@ -82,6 +83,46 @@ namespace Montecarlo.Tests
             ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
             new TorusMontecarloTask().RunPInvoke(r, Environment.ProcessorCount);
             AssertNearIntegral(r, Iterations / Environment.ProcessorCount * Environment.ProcessorCount);
+        }
+
+        [Fact]
+        public void ParallelFor1()
+        {
+            ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
+            new TorusMontecarloTpl().CalculateParallelFor1(r);
+            AssertNearIntegral(r, Iterations);
+        }
+
+        [Fact]
+        public void ParallelFor2()
+        {
+            ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
+            new TorusMontecarloTpl().CalculateParallelFor2(r);
+            AssertNearIntegral(r, Iterations);
+        }
+
+        [Fact]
+        public void ParallelForEachChunked()
+        {
+            ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
+            new TorusMontecarloTpl().CalculateChunked(r);
+            AssertNearIntegral(r, Iterations);
+        }
+
+        [Fact]
+        public void ParallelForEachInterlocked()
+        {
+            ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
+            new TorusMontecarloTpl().CalculateInterlocked(r);
+            AssertNearIntegral(r, Iterations);
+        }
+
+        [Fact]
+        public void AddLosesNoConcurrentAddition()
+        {
+            double total = 0;
+            Parallel.For(0, 100000, i => TorusMontecarloTpl.Add(ref total, 1));
+            Assert.Equal(100000, total);
         }
     }
 }
