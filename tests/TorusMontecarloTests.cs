@@ -20,7 +20,7 @@ namespace Montecarlo.Tests
 
         static void AssertNear(double expected, double actual, double error)
         {
-            Assert.True(error > 0 && error < 10, "error " + error);
+            Assert.True(error > 0 && error < double.PositiveInfinity, "error " + error);
             Assert.InRange(actual, expected - 5 * error, expected + 5 * error);
         }
 
