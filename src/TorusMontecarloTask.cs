@@ -17,9 +17,9 @@ namespace Montecarlo
             Task<ResultsdotNetValue>[] tasks = new Task<ResultsdotNetValue>[partitions];
             for (int i = 1; i <= partitions; i++)
             {
-                // Each task seeds from TickCount, so tasks started within the same tick can draw
-                // identical samples.
-                tasks[i - 1] = Task.Factory.StartNew(() => Calculate(iterationsPerTask, new Random(Environment.TickCount)));
+                // Each task gets its own random seed, so tasks started within the same tick still
+                // draw different samples.
+                tasks[i - 1] = Task.Factory.StartNew(() => Calculate(iterationsPerTask, new Random(Guid.NewGuid().GetHashCode())));
             }
             Task.WaitAll(tasks);
 
@@ -57,24 +57,24 @@ namespace Montecarlo
                 results.Y += tasks[i - 1].Result.Y;
                 results.Z += tasks[i - 1].Result.Z;
 
-                results.dW += tasks[i - 1].Result.dW;
-                results.dX += tasks[i - 1].Result.dX;
-                results.dY += tasks[i - 1].Result.dY;
-                results.dZ += tasks[i - 1].Result.dZ;
+                results.dW += tasks[i - 1].Result.dW * tasks[i - 1].Result.dW;
+                results.dX += tasks[i - 1].Result.dX * tasks[i - 1].Result.dX;
+                results.dY += tasks[i - 1].Result.dY * tasks[i - 1].Result.dY;
+                results.dZ += tasks[i - 1].Result.dZ * tasks[i - 1].Result.dZ;
 
                 results.Iterations += tasks[i - 1].Result.Iterations;
             }
-            // Averaging each dW in this way gives the mean per-task error, not the error of the
-            // combined sample.
+            // The tasks' samples are independent, so the error of their average is the root of the
+            // summed squared errors over the number of tasks.
             results.W = results.W / partitions;
             results.X = results.X / partitions;
             results.Y = results.Y / partitions;
             results.Z = results.Z / partitions;
 
-            results.dW = results.dW / partitions;
-            results.dX = results.dX / partitions;
-            results.dY = results.dY / partitions;
-            results.dZ = results.dZ / partitions;
+            results.dW = Math.Sqrt(results.dW) / partitions;
+            results.dX = Math.Sqrt(results.dX) / partitions;
+            results.dY = Math.Sqrt(results.dY) / partitions;
+            results.dZ = Math.Sqrt(results.dZ) / partitions;
         }
 
         private ResultsdotNetValue Calculate(long n)
@@ -90,6 +90,7 @@ namespace Montecarlo
             IntPtr pointerToV = TorusMontecarloPInvoke.CreateTorusMontecarlo();
             // The long count is narrowed to int for the native call.
             TorusMontecarloPInvoke.Calculate(pointerToV, (int)n, ref W, ref dW, ref X, ref dX, ref Y, ref dY, ref Z, ref dZ);
+            TorusMontecarloPInvoke.DisposeTorusMontecarlo(pointerToV);
             return new ResultsdotNetValue { dW = dW, dX = dX, dY = dY, dZ = dZ, W = W, X = X, Y = Y, Z = Z };
         }
 
@@ -109,9 +110,7 @@ namespace Montecarlo
             long done = 0;
             double r_, x_, y_, z_;
             r_ = x_ = y_ = z_ = 0.0;
-            // The int loop counter is compared against a long n, so n above int.MaxValue would
-            // overflow i.
-            for (int i = 1; i <= n; ++i)
+            for (long i = 1; i <= n; ++i)
             {
                 r_ = 1 + 3 * r.NextDouble();
                 x_ = -3 + 7 * r.NextDouble();

@@ -44,16 +44,18 @@ namespace Montecarlo
 
             // Wait for all threads in the pool to calculate.
             WaitHandle.WaitAll(ManualResetEvents);
+            foreach (ManualResetEvent manualResetEvent in ManualResetEvents)
+                manualResetEvent.Dispose();
 
             //clear the iterations to get them back from the axillary threads
             total.Iterations = 0;
             //create the averages
             foreach (ResultsdotNet r in tResults)
             {
-                total.dW += r.dW;
-                total.dX += r.dX;
-                total.dY += r.dY;
-                total.dZ += r.dZ;
+                total.dW += r.dW * r.dW;
+                total.dX += r.dX * r.dX;
+                total.dY += r.dY * r.dY;
+                total.dZ += r.dZ * r.dZ;
                 total.W += r.W;
                 total.X += r.X;
                 total.Y += r.Y;
@@ -61,11 +63,12 @@ namespace Montecarlo
                 total.Iterations += r.Iterations;
             }
             // Dividing by the number of workers is a plain average, which holds because every
-            // worker got the same share.
-            total.dW = total.dW / tResults.Count;
-            total.dX = total.dX / tResults.Count;
-            total.dY = total.dY / tResults.Count;
-            total.dZ = total.dZ / tResults.Count;
+            // worker got the same share; the error of that average is the root of the summed
+            // squared errors over the number of workers.
+            total.dW = Math.Sqrt(total.dW) / tResults.Count;
+            total.dX = Math.Sqrt(total.dX) / tResults.Count;
+            total.dY = Math.Sqrt(total.dY) / tResults.Count;
+            total.dZ = Math.Sqrt(total.dZ) / tResults.Count;
             total.W = total.W / tResults.Count;
             total.X = total.X / tResults.Count;
             total.Y = total.Y / tResults.Count;
@@ -76,7 +79,7 @@ namespace Montecarlo
         private void CalculateCallback(Object state)
         {
             ResultsdotNet result = (ResultsdotNet)state;
-            Calculate(result, new Random(Environment.TickCount));
+            Calculate(result, new Random(Guid.NewGuid().GetHashCode()));
             // Setting the event is what releases WaitAll; if Calculate throws, the event is never
             // set and the wait does not return.
             result.ManualResetEvent.Set();
@@ -99,7 +102,7 @@ namespace Montecarlo
             long toDo = results.Iterations;
             double r_, x_, y_, z_;
             r_ = x_ = y_ = z_ = 0.0;
-            for (int i = 1; i <= toDo; ++i)
+            for (long i = 1; i <= toDo; ++i)
             {
                 r_ = 1 + 3 * r.NextDouble();
                 x_ = -3 + 7 * r.NextDouble();
@@ -150,8 +153,8 @@ namespace Montecarlo
             double dZ = 0.0;
 
             IntPtr pointerToV = TorusMontecarloPInvoke.CreateTorusMontecarlo();
-            // The native object created here is not disposed in this method.
             TorusMontecarloPInvoke.Calculate(pointerToV, (int)result.Iterations, ref W, ref dW, ref X, ref dX, ref Y, ref dY, ref Z, ref dZ);
+            TorusMontecarloPInvoke.DisposeTorusMontecarlo(pointerToV);
             result.dW = dW;
             result.dX = dX;
             result.dY = dY;

@@ -12,11 +12,6 @@ namespace Montecarlo
 
         public void CalculateParallelFor1(ResultsdotNet results)
         {
-            double x = 0;
-            double y = 0;
-            double s = 0;
-            double z = 0;
-
             double sw = 0, swx = 0, swy = 0, swz = 0;
 
             double varw, varx, vary, varz;
@@ -35,13 +30,13 @@ namespace Montecarlo
             var iterations = results.Iterations;
             Parallel.For(0, iterations, i =>
             {
-                x = 1 + 3.0 * ThreadSafeRandom.Instance.NextDouble(); // 1 < x < 4
-                y = -3 + 7.0 * ThreadSafeRandom.Instance.NextDouble(); // -3 < y < 4
-                s = 0.00135 + (ss) * ThreadSafeRandom.Instance.NextDouble();
+                var x = 1 + 3.0 * ThreadSafeRandom.Instance.NextDouble(); // 1 < x < 4
+                var y = -3 + 7.0 * ThreadSafeRandom.Instance.NextDouble(); // -3 < y < 4
+                var s = 0.00135 + (ss) * ThreadSafeRandom.Instance.NextDouble();
 
                 // z is reached through a log of s instead of being drawn directly. This means z is
                 // not uniform, so the samples are denser where s is small.
-                z = 0.2 * Math.Log(5 * s);
+                var z = 0.2 * Math.Log(5 * s);
                 // u is the distance of (x, y) from a circle of radius 3 around the z axis.
                 var u = Math.Sqrt(x * x + y * y) - 3;
 
@@ -51,15 +46,15 @@ namespace Montecarlo
                 if (v < 1)
                 {
                     // found a hit
-                    sw++;
+                    Add(ref sw, 1);
 
-                    swx += x;
-                    swy += y;
-                    swz += z;
-                    varw++;
-                    varx += x * x;
-                    vary += y * y;
-                    varz += z * z;
+                    Add(ref swx, x);
+                    Add(ref swy, y);
+                    Add(ref swz, z);
+                    Add(ref varw, 1);
+                    Add(ref varx, x * x);
+                    Add(ref vary, y * y);
+                    Add(ref varz, z * z);
                 }
 
                 Interlocked.Increment(ref count);
@@ -200,11 +195,6 @@ namespace Montecarlo
 
         public void CalculateChunked(ResultsdotNet results)
         {
-            double x = 0;
-            double y = 0;
-            double s = 0;
-            double z = 0;
-
             double sw = 0, swx = 0, swy = 0, swz = 0;
 
             double varw, varx, vary, varz;
@@ -225,26 +215,26 @@ namespace Montecarlo
                 // iterations exactly once.
                 for (long i = chunkRange.Item1; i < chunkRange.Item2; i++)
                 {
-                    x = 1 + 3.0 * ThreadSafeRandom.Instance.NextDouble(); // 1 < x < 4
-                    y = -3 + 7.0 * ThreadSafeRandom.Instance.NextDouble(); // -3 < y < 4
-                    s = 0.00135 + (ss) * ThreadSafeRandom.Instance.NextDouble();
+                    var x = 1 + 3.0 * ThreadSafeRandom.Instance.NextDouble(); // 1 < x < 4
+                    var y = -3 + 7.0 * ThreadSafeRandom.Instance.NextDouble(); // -3 < y < 4
+                    var s = 0.00135 + (ss) * ThreadSafeRandom.Instance.NextDouble();
 
-                    z = 0.2 * Math.Log(5 * s);
+                    var z = 0.2 * Math.Log(5 * s);
                     var u = Math.Sqrt(x * x + y * y) - 3;
 
                     var v = z * z + u * u;
                     if (v < 1)
                     {
                         // found a hit
-                        sw++;
+                        Add(ref sw, 1);
 
-                        swx += x;
-                        swy += y;
-                        swz += z;
-                        varw++;
-                        varx += x * x;
-                        vary += y * y;
-                        varz += z * z;
+                        Add(ref swx, x);
+                        Add(ref swy, y);
+                        Add(ref swz, z);
+                        Add(ref varw, 1);
+                        Add(ref varx, x * x);
+                        Add(ref vary, y * y);
+                        Add(ref varz, z * z);
                     }
 
                     // count tallies every sample processed, hit or miss.

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using ComponentCLR;
 using Xunit;
@@ -30,18 +31,15 @@ namespace Montecarlo.Tests
             Assert.Equal(performed, r.Iterations);
         }
 
-        // Parallel.For #1 and Parallel.ForEach add to shared sums without synchronisation, as those
-        // runs are written, so a thread preempted mid-addition can wipe out other threads' additions:
-        // each of those runs gets three tries.
-        static void AssertNearIntegralInOneOfThreeRuns(Action<ResultsdotNet> run)
+        // Every hit adds 1 to both the weight sum and its sum of squares, so dW follows from W
+        // alone; an addition that one thread loses to another breaks that.
+        static void AssertNearIntegralWithNoAdditionLost(Action<ResultsdotNet> run)
         {
-            for (int attempt = 1; ; attempt++)
-            {
-                ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
-                run(r);
-                try { AssertNearIntegral(r, Iterations); return; }
-                catch (Xunit.Sdk.XunitException) when (attempt < 3) { }
-            }
+            ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
+            run(r);
+            AssertNearIntegral(r, Iterations);
+            double volume = 21 * 0.2 * (Math.Exp(5) - Math.Exp(-5)), hitRate = r.W / volume;
+            Assert.Equal(volume * Math.Sqrt((hitRate - hitRate * hitRate) / Iterations), r.dW, 9);
         }
 
         [Fact]
@@ -72,8 +70,15 @@ namespace Montecarlo.Tests
         [Fact]
         public void CSharpOnThreadpool()
         {
-            ResultsdotNet r = new TorusMontecarloThreadpool().CalculateThreadpool(new ResultsdotNet { Iterations = Iterations });
+            TorusMontecarloThreadpool t = new TorusMontecarloThreadpool();
+            ResultsdotNet r = t.CalculateThreadpool(new ResultsdotNet { Iterations = Iterations });
             AssertNearIntegral(r, Iterations / Environment.ProcessorCount * Environment.ProcessorCount);
+            // Short runs in a row start their workers within the same clock tick, yet each draws
+            // its own samples.
+            double[] xs = new double[10];
+            for (int i = 0; i < xs.Length; i++)
+                xs[i] = t.CalculateThreadpool(new ResultsdotNet { Iterations = 100 }).X;
+            Assert.Equal(xs.Length, xs.Distinct().Count());
         }
 
         [Fact]
@@ -89,6 +94,11 @@ namespace Montecarlo.Tests
             ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
             new TorusMontecarloTask().Run(r, 4);
             AssertNearIntegral(r, Iterations);
+            // A hundred tasks of one sample each: had they drawn the same sample, W would be 0 or
+            // the whole box volume, 623.3.
+            r = new ResultsdotNet { Iterations = 100 };
+            new TorusMontecarloTask().Run(r, 100);
+            Assert.InRange(r.W, 50, 400);
         }
 
         [Fact]
@@ -102,7 +112,7 @@ namespace Montecarlo.Tests
         [Fact]
         public void ParallelFor1()
         {
-            AssertNearIntegralInOneOfThreeRuns(new TorusMontecarloTpl().CalculateParallelFor1);
+            AssertNearIntegralWithNoAdditionLost(new TorusMontecarloTpl().CalculateParallelFor1);
         }
 
         [Fact]
@@ -116,15 +126,13 @@ namespace Montecarlo.Tests
         [Fact]
         public void ParallelForEachChunked()
         {
-            AssertNearIntegralInOneOfThreeRuns(new TorusMontecarloTpl().CalculateChunked);
+            AssertNearIntegralWithNoAdditionLost(new TorusMontecarloTpl().CalculateChunked);
         }
 
         [Fact]
         public void ParallelForEachInterlocked()
         {
-            ResultsdotNet r = new ResultsdotNet { Iterations = Iterations };
-            new TorusMontecarloTpl().CalculateInterlocked(r);
-            AssertNearIntegral(r, Iterations);
+            AssertNearIntegralWithNoAdditionLost(new TorusMontecarloTpl().CalculateInterlocked);
         }
 
         [Fact]
