@@ -78,7 +78,7 @@ namespace Montecarlo
         public void CalculateParallelFor2(ResultsdotNet results)
         {
             var ss = 0.2 * (Math.Exp(5) - Math.Exp(-5));
-            var sw = 21 * ss;
+            var scale = 21 * ss;
             var iterations = results.Iterations;
 
             ResultsdotNet aggResults = new ResultsdotNet();
@@ -99,32 +99,32 @@ namespace Montecarlo
             (i, loop, localState) => // Thread local aggregation
             {
                 double wIN = 0;
-                double xIN, yIN, zIN;
+                double xIN, yIN, sIN, zIN;
 
-                double swIN, swxIN, swyIN, swzIN;
-                swIN = swxIN = swyIN = swzIN = wIN;
+                double swxIN, swyIN, swzIN;
+                swxIN = swyIN = swzIN = wIN;
                 double varwIN, varxIN, varyIN, varzIN;
                 varzIN = varyIN = varxIN = varwIN = wIN;
 
-                swIN = 1 + 3.0 * ThreadSafeRandom.Instance.NextDouble(); // 1 < x < 4
-                xIN = -3 + 7.0 * ThreadSafeRandom.Instance.NextDouble(); // -3 < y < 4
-                yIN = 0.00135 + (ss) * ThreadSafeRandom.Instance.NextDouble();
+                xIN = 1 + 3.0 * ThreadSafeRandom.Instance.NextDouble(); // 1 < x < 4
+                yIN = -3 + 7.0 * ThreadSafeRandom.Instance.NextDouble(); // -3 < y < 4
+                sIN = 0.00135 + (ss) * ThreadSafeRandom.Instance.NextDouble();
 
-                zIN = 0.2 * Math.Log(5 * yIN);
-                var ny = Math.Sqrt(swIN * swIN + xIN * xIN) - 3;
+                zIN = 0.2 * Math.Log(5 * sIN);
+                var u = Math.Sqrt(xIN * xIN + yIN * yIN) - 3;
 
-                var nx = zIN * zIN + ny * ny;
-                if (nx < 1)
+                var v = zIN * zIN + u * u;
+                if (v < 1)
                 {
                     // found a hit
                     wIN++;
 
-                    swxIN += swIN;
-                    swyIN += xIN;
+                    swxIN += xIN;
+                    swyIN += yIN;
                     swzIN += zIN;
                     varwIN = 1;
-                    varxIN += swIN * swIN;
-                    varyIN += xIN * xIN;
+                    varxIN += xIN * xIN;
+                    varyIN += yIN * yIN;
                     varzIN += zIN * zIN;
                 }
                 // The row is fully overwritten on every iteration, so a miss leaves zeros in it.
@@ -160,15 +160,15 @@ namespace Montecarlo
                 }
             });
 
-            results.W = (sw * aggResults.W) / iterations;
-            results.X = (sw * aggResults.X) / iterations;
-            results.Y = (sw * aggResults.Y) / iterations;
-            results.Z = (sw * aggResults.Z) / iterations;
+            results.W = (scale * aggResults.W) / iterations;
+            results.X = (scale * aggResults.X) / iterations;
+            results.Y = (scale * aggResults.Y) / iterations;
+            results.Z = (scale * aggResults.Z) / iterations;
 
-            results.dW = sw * Math.Sqrt(((aggResults.dW / iterations) - ((aggResults.W / iterations) * (aggResults.W / iterations))) / iterations);
-            results.dX = sw * Math.Sqrt(((aggResults.dX / iterations) - ((aggResults.X / iterations) * (aggResults.X / iterations))) / iterations);
-            results.dY = sw * Math.Sqrt(((aggResults.dY / iterations) - ((aggResults.Y / iterations) * (aggResults.Y / iterations))) / iterations);
-            results.dZ = sw * Math.Sqrt(((aggResults.dZ / iterations) - ((aggResults.Z / iterations) * (aggResults.Z / iterations))) / iterations);
+            results.dW = scale * Math.Sqrt(((aggResults.dW / iterations) - ((aggResults.W / iterations) * (aggResults.W / iterations))) / iterations);
+            results.dX = scale * Math.Sqrt(((aggResults.dX / iterations) - ((aggResults.X / iterations) * (aggResults.X / iterations))) / iterations);
+            results.dY = scale * Math.Sqrt(((aggResults.dY / iterations) - ((aggResults.Y / iterations) * (aggResults.Y / iterations))) / iterations);
+            results.dZ = scale * Math.Sqrt(((aggResults.dZ / iterations) - ((aggResults.Z / iterations) * (aggResults.Z / iterations))) / iterations);
         }
 
         private ResultsdotNet SumIntermediate(double[,] intermediate)
