@@ -39,7 +39,7 @@ namespace Montecarlo
                 //add the evnt to the event list so it can be waited upon
                 ManualResetEvents[i - 1] = result.ManualResetEvent;
                 // Queue Task
-                ThreadPool.QueueUserWorkItem(new WaitCallback(callback), result);
+                ThreadPool.QueueUserWorkItem(callback, result);
             }
 
             // Wait for all threads in the pool to calculate.
